@@ -1378,7 +1378,7 @@ namespace Glissade3D
                         OpenEditor(route, false);
                     }
                     GUI.enabled = true;
-                    if (GUILayout.Button(new GUIContent(UiIcons.Copy, Loc.Get("dup")),
+                    if (GUILayout.Button(new GUIContent(UiIcons.Copy, Loc.Get("dup_short")),
                         GUILayout.Width(30f), GUILayout.Height(22f)))
                     {
                         DuplicateRoute(route);
