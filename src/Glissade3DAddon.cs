@@ -2073,7 +2073,7 @@ namespace Glissade3D
         private string SharedBaseUrl()
         {
             string base_url = string.IsNullOrEmpty(_settings.SharedBaseUrl)
-                ? "https://raw.githubusercontent.com/example-user/glissade3d/main/shared/"
+                ? SharedInstaller.DefaultBaseUrl
                 : _settings.SharedBaseUrl;
             return SharedInstaller.NormalizeBaseUrl(base_url);
         }
