@@ -107,6 +107,7 @@ namespace GameHost
             SetUpWorld();
             ApplicationLauncher.Instance = new ApplicationLauncher();
             _addons = StartAddons(KSPAddon.Startup.Flight);
+            Frame();
             string line;
             while ((line = input.ReadLine()) != null)
             {
@@ -336,8 +337,11 @@ namespace GameHost
                 case "terrain": _body.TerrainHeight = Number(rest); break;
                 case "print": Print(); break;
                 case "quit": return false;
-                default: Console.WriteLine("[host] unknown command: " + verb); break;
+                default: Console.WriteLine("[host] unknown command: " + verb); return true;
             }
+            // After an input, one more frame lets the world catch up, as it would before the
+            // player looks again.
+            if (verb != "frames" && verb != "wait" && verb != "print" && verb != "vessel" && verb != "terrain") Frame();
             return true;
         }
 
@@ -452,14 +456,16 @@ namespace GameHost
         {
             List<KeyCode> modifiers = new List<KeyCode>();
             KeyCode key = KeyCode.None;
-            foreach (string part in name.Split('+'))
+            string[] parts = name.Split('+');
+            for (int i = 0; i < parts.Length; i++)
             {
-                string word = part.Trim().ToLowerInvariant();
-                if (word == "ctrl") modifiers.Add(KeyCode.LeftControl);
-                else if (word == "shift") modifiers.Add(KeyCode.LeftShift);
-                else if (word == "alt") modifiers.Add(KeyCode.LeftAlt);
-                else if (word.Length == 1 && char.IsDigit(word[0])) key = KeyCode.Alpha0 + (word[0] - '0');
-                else if (!Enum.TryParse(word, true, out key)) Console.WriteLine("[host] unknown key: " + part);
+                string word = parts[i].Trim().ToLowerInvariant();
+                KeyCode code = word == "ctrl" ? KeyCode.LeftControl : word == "shift" ? KeyCode.LeftShift
+                    : word == "alt" ? KeyCode.LeftAlt : KeyCode.None;
+                if (word.Length == 1 && char.IsDigit(word[0])) code = KeyCode.Alpha0 + (word[0] - '0');
+                else if (code == KeyCode.None && !Enum.TryParse(word, true, out code)) Console.WriteLine("[host] unknown key: " + parts[i]);
+                if (i < parts.Length - 1) modifiers.Add(code);
+                else key = code;
             }
             Input.Held.UnionWith(modifiers);
             Input.Pressed.Add(key);
