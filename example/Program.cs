@@ -555,6 +555,7 @@ namespace GameHost
         private void Print()
         {
             _printed = _lastRepaint;
+            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "-- print at frame {0}, {1:0.00} s", Time.frameCount, Time.unscaledTime));
             string window = null;
             for (int i = 0; i < _printed.Count; i++)
             {
