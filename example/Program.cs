@@ -577,10 +577,6 @@ namespace GameHost
                 if (!control.Enabled) line += " (disabled)";
                 Console.WriteLine(line);
             }
-            List<ApplicationLauncherButton> buttons = ApplicationLauncher.Instance.Buttons;
-            Console.WriteLine(buttons.Count == 0 ? "toolbar: no button" : "toolbar button: " + (buttons[0].IsOn ? "on" : "off"));
-            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "time scale {0}, locks: {1}", Time.timeScale,
-                InputLockManager.Locks.Count == 0 ? "none" : string.Join(", ", InputLockManager.Locks.Keys)));
             foreach (GameObject item in GameObject.Scene)
             {
                 MeshRenderer renderer = item.GetComponent<MeshRenderer>();
@@ -594,6 +590,10 @@ namespace GameHost
                     "object {0} at ({1:0.0}, {2:0.0}) depth {3:0.0} scale ({4:0.##}, {5:0.##}, {6:0.##}) colour {7}",
                     item.name, screen.x, screen.y, screen.z, scale.x, scale.y, scale.z, colour));
             }
+            List<ApplicationLauncherButton> buttons = ApplicationLauncher.Instance.Buttons;
+            Console.WriteLine(buttons.Count == 0 ? "toolbar: no button" : "toolbar button: " + (buttons[0].IsOn ? "on" : "off"));
+            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "time scale {0}, locks: {1}", Time.timeScale,
+                InputLockManager.Locks.Count == 0 ? "none" : string.Join(", ", InputLockManager.Locks.Keys)));
         }
     }
 }
