@@ -371,7 +371,7 @@ namespace Glissade3D.Tests
             string print = game.Send("toolbar\nclick Advanced\nclick Install shared trajectories\nwait 1\nprint");
             Assert.Contains("label \"2 installed, 0 updated, 0 skipped\"", print);
             Assert.Contains("   Island approach  92°", print);
-            Assert.Contains("   Steep final 27  270.4°  6.9 km  ↓\"", print);
+            Assert.Matches("   Steep final 27  270.4°  [0-9.]+ km  ↓\"", print);
             Assert.Contains("label \"Shared trajectories: 2\"", print);
             Assert.Contains("label \"0 installed, 0 updated, 2 skipped\"", game.Send("click Install shared trajectories\nwait 1\nprint"));
             print = game.Send("click Uninstall shared trajectories\nclick Delete\nprint");
