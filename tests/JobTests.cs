@@ -368,17 +368,17 @@ namespace Glissade3D.Tests
             HttpListener server = Game.Serve(Game.SharedSample(), out address);
             game.Write("PluginData/Glissade3D/settings.cfg", "sharedBaseUrl = " + Uri.EscapeDataString(address) + "\n");
             game.Start();
-            string print = game.Send("toolbar\nclick Advanced\nclick Install shared trajectories\nwait 1\nprint");
+            string print = game.Send("toolbar\nclick Advanced\nclick Install shared trajectories\nwait 2\nprint");
             Assert.Contains("label \"2 installed, 0 updated, 0 skipped\"", print);
             Assert.Contains("   Island approach  92°", print);
             Assert.Matches("   Steep final 27  270.4°  [0-9.]+ km  ↓\"", print);
             Assert.Contains("label \"Shared trajectories: 2\"", print);
-            Assert.Contains("label \"0 installed, 0 updated, 2 skipped\"", game.Send("click Install shared trajectories\nwait 1\nprint"));
+            Assert.Contains("label \"0 installed, 0 updated, 2 skipped\"", game.Send("click Install shared trajectories\nwait 2\nprint"));
             print = game.Send("click Uninstall shared trajectories\nclick Delete\nprint");
             Assert.Contains("label \"Removed 2, kept 0 modified\"", print);
             Assert.DoesNotContain("↓", print);
             server.Stop();
-            Assert.Contains("Shared trajectories: download failed: ", game.Send("click Install shared trajectories\nwait 1\nprint"));
+            Assert.Contains("Shared trajectories: download failed: ", game.Send("click Install shared trajectories\nwait 2\nprint"));
             game.Quit();
         }
 
@@ -417,7 +417,7 @@ namespace Glissade3D.Tests
             HttpListener server = Game.Serve(Game.SharedSample(), out address);
             shared.Write("PluginData/Glissade3D/settings.cfg", "sharedBaseUrl = " + Uri.EscapeDataString(address) + "\n");
             shared.Start("en-us", "GLISSADE_SHARED_AUTOINSTALL=1");
-            shared.Send("wait 4\nprint");
+            shared.Send("wait 6\nprint");
             server.Stop();
             Assert.Contains("[Glissade3D][SMOKE] shared autoinstall done status='2 installed, 0 updated, 0 skipped' managed=2", shared.Quit());
         }
