@@ -251,7 +251,7 @@ public sealed class FlightCamera
 }
 
 [Flags]
-public enum ControlTypes : ulong { None = 0 }
+public enum ControlTypes : ulong { }
 
 public static class InputLockManager
 {
@@ -274,7 +274,7 @@ namespace KSP.UI.Screens
     public sealed class ApplicationLauncher
     {
         [Flags]
-        public enum AppScenes { NEVER = 0, FLIGHT = 1 }
+        public enum AppScenes { FLIGHT = 1 }
 
         public static ApplicationLauncher Instance { get; set; }
 
