@@ -66,54 +66,66 @@ namespace Glissade3D.Tests
             Assert.Equal(("sub/index.cfg", Hash), (bare.Entries[0].File, bare.Entries[0].Sha256));
         }
 
+        /// <summary>
+        /// A routes folder, the routes in memory and the install state, as the plug-in holds them.
+        /// </summary>
+        private sealed class Local
+        {
+            public readonly string Dir = StorageTests.Temp();
+            public readonly List<Route> Routes = new List<Route>();
+            public readonly SharedInstallState State = new SharedInstallState();
+            public readonly RouteStorage Storage;
+
+            public Local() { Storage = new RouteStorage(Dir); }
+
+            public string StatePath { get { return Path.Combine(Dir, "shared-installed.cfg"); } }
+
+            public SharedInstallResult Install(SharedCatalog catalog, Dictionary<string, byte[]> files)
+            {
+                return SharedInstaller.Install(catalog, files, Storage, Routes, State, StatePath);
+            }
+        }
+
         [Fact]
         public void InstallAddsUpdatesAndKeepsModifiedConflictingAndBadEntries()
         {
-            string dir = StorageTests.Temp();
-            string statePath = Path.Combine(dir, "shared-installed.cfg");
-            RouteStorage storage = new RouteStorage(dir);
-            List<Route> routes = new List<Route>();
-            SharedInstallState state = new SharedInstallState();
+            Local local = new Local();
             Dictionary<string, byte[]> files = new Dictionary<string, byte[]> { { "a.cfg", File("a", 90) }, { "b.cfg", File("b", 90) } };
-            SharedInstallResult result = SharedInstaller.Install(Catalog(files), files, storage, routes, state, statePath);
-            Assert.Equal((2, 2, 2), (result.Installed, routes.Count, SharedInstallState.Load(statePath).Count));
-            Assert.True(System.IO.File.Exists(storage.PathFor("a")));
-            Assert.Equal(2, SharedInstaller.Install(Catalog(files), files, storage, routes, state, statePath).UpToDate);
+            SharedInstallResult result = local.Install(Catalog(files), files);
+            Assert.Equal((2, 2, 2), (result.Installed, local.Routes.Count, SharedInstallState.Load(local.StatePath).Count));
+            Assert.True(System.IO.File.Exists(local.Storage.PathFor("a")));
+            Assert.Equal(2, local.Install(Catalog(files), files).UpToDate);
 
             files["a.cfg"] = File("a", 100);
-            routes.Single(r => r.Id == "b").HeadingDeg = 45;
-            routes.Add(new Route { Id = "c", Body = "Kerbin" });
+            local.Routes.Single(r => r.Id == "b").HeadingDeg = 45;
+            local.Routes.Add(new Route { Id = "c", Body = "Kerbin" });
             files["c.cfg"] = File("c", 90);
-            result = SharedInstaller.Install(Catalog(files), files, storage, routes, state, statePath);
+            result = local.Install(Catalog(files), files);
             Assert.Equal((1, 1, 1, 0), (result.Updated, result.SkippedModified, result.SkippedConflict, result.Installed));
-            Assert.Contains("heading = 100", System.IO.File.ReadAllText(storage.PathFor("a")));
+            Assert.Contains("heading = 100", System.IO.File.ReadAllText(local.Storage.PathFor("a")));
 
             Dictionary<string, byte[]> wrong = new Dictionary<string, byte[]> { { "d.cfg", File("d", 90) }, { "e.cfg", File("other", 90) } };
             SharedCatalog catalog = Catalog(wrong);
             wrong["d.cfg"] = File("d", 91);
-            result = SharedInstaller.Install(catalog, wrong, storage, routes, state, statePath);
-            Assert.Equal(new[] { "hash mismatch: d.cfg", "invalid route: e.cfg" }, result.Notes);
+            Assert.Equal(new[] { "hash mismatch: d.cfg", "invalid route: e.cfg" }, local.Install(catalog, wrong).Notes);
             wrong.Remove("d.cfg");
-            Assert.Equal("not downloaded: d.cfg", SharedInstaller.Install(catalog, wrong, storage, routes, state, statePath).Notes[0]);
+            Assert.Equal("not downloaded: d.cfg", local.Install(catalog, wrong).Notes[0]);
         }
 
         [Fact]
         public void UninstallRemovesUnmodifiedSharedRoutesAndKeepsModifiedOnes()
         {
-            string dir = StorageTests.Temp();
-            string statePath = Path.Combine(dir, "shared-installed.cfg");
-            RouteStorage storage = new RouteStorage(dir);
-            List<Route> routes = new List<Route>();
-            SharedInstallState state = new SharedInstallState();
+            Local local = new Local();
             Dictionary<string, byte[]> files = new Dictionary<string, byte[]> { { "a.cfg", File("a", 90) }, { "b.cfg", File("b", 90) } };
-            SharedInstaller.Install(Catalog(files), files, storage, routes, state, statePath);
-            routes.Single(r => r.Id == "b").HeadingDeg = 45;
-            string kept = storage.PathFor("b");
-            SharedUninstallResult result = SharedInstaller.Uninstall(storage, routes, state, statePath);
+            local.Install(Catalog(files), files);
+            local.Routes.Single(r => r.Id == "b").HeadingDeg = 45;
+            string removed = local.Storage.PathFor("a");
+            string kept = local.Storage.PathFor("b");
+            SharedUninstallResult result = SharedInstaller.Uninstall(local.Storage, local.Routes, local.State, local.StatePath);
             Assert.Equal((1, 1), (result.Removed, result.KeptModified));
-            Assert.False(System.IO.File.Exists(Path.Combine(dir, "routes", "route-a.cfg")));
+            Assert.False(System.IO.File.Exists(removed));
             Assert.True(System.IO.File.Exists(kept));
-            Assert.Equal(0, SharedInstallState.Load(statePath).Count);
+            Assert.Equal(0, SharedInstallState.Load(local.StatePath).Count);
         }
 
         [Fact]
