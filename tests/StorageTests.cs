@@ -12,6 +12,7 @@ namespace Glissade3D.Tests
         {
             string dir = Path.Combine(Path.GetTempPath(), "glissade-rules-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => Directory.Delete(dir, true);
             return dir;
         }
 
