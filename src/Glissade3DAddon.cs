@@ -1127,6 +1127,7 @@ namespace Glissade3D
         private void Change(string label)
         {
             if (_draft == null) return;
+            _problemsRevision = -1;
             if (_draft.CanUndo && _draft.LastLabel == label) return;
             _draft.BeginChange(label);
             Route r = _draft.Draft;
