@@ -1331,7 +1331,7 @@ namespace Glissade3D
 
             _scroll = GUILayout.BeginScrollView(_scroll, GUIStyle.none,
                 GUI.skin.verticalScrollbar, GUILayout.Height(150f));
-            foreach (Route route in _bodyRoutes)
+            foreach (Route route in _bodyRoutes.ToArray())
             {
                 if (!Matches(route, _search)) continue;
                 bool selected = route.Id == _settings.ActiveRouteId;
