@@ -1455,6 +1455,8 @@ namespace Glissade3D
                 if (GUILayout.Button(Loc.Get("reset")))
                 {
                     _settings.ResetToDefaults();
+                    Dbg.Enabled = _settings.DebugLog ||
+                        Environment.GetEnvironmentVariable("GLISSADE_DEBUG") == "1";
                     MarkSettingsDirty();
                     ClearGates();
                 }
