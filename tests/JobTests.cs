@@ -153,6 +153,9 @@ namespace Glissade3D.Tests
             Assert.Contains("button \"Gates key: G\"", print);
             Assert.Contains("toggle \"Debug log\" = on", print);
             Assert.Contains("button \"Advanced ▸\"", again.Send("click Reset\nframes 40\nprint"));
+            int seen = again.Output.Length;
+            again.Send("frames 60\nprint");
+            Assert.DoesNotContain("[DBG]", again.Output.Substring(seen));
             settings = File.ReadAllText(again.Path("PluginData", "Glissade3D", "settings.cfg"));
             Assert.Contains("toggleKey = Y", settings);
             Assert.Contains("hideWhenLanded = True", settings);
@@ -197,12 +200,13 @@ namespace Glissade3D.Tests
             print = game.Send("hold " + Game.Number(print, "repeat \"+\"", "[alt]") + " 0.5\nprint");
             Assert.Equal(335.0, Field(print, "alt"));
             Assert.Equal(70.0, Field(print = game.Send("click Drop to ground\nprint"), "alt"));
-            print = game.Send("click " + Game.Number(print, "Advanced", EditorWindow) + "\ntype \"Gates to\" 100\nprint");
+            print = game.Send("click " + Game.Number(print, "Advanced", EditorWindow) + "\ntype \"Gates to\" 6000\ntype \"Gates to\" 100\nprint");
             Assert.Contains("label \"! far distance must be larger than near distance\"", print);
             Assert.Contains("button \"Apply\" (disabled)", print);
-            print = game.Send("unfocus\nkey ctrl+z\nprint");
+            print = game.Send("type \"Gates to\" 300\nprint");
             Assert.DoesNotContain("far distance", print);
             Assert.Contains("button \"Apply\"\n", print);
+            Assert.Equal(10000.0, Field(game.Send("unfocus\nkey ctrl+z\nprint"), "p_maxDistance"));
             print = game.Send("click " + Game.Number(print, "button \"Close\"", EditorWindow) + "\nprint");
             Assert.Contains("label \"Unsaved changes. Close without saving?\"", print);
             game.Quit();
@@ -310,7 +314,7 @@ namespace Glissade3D.Tests
             Assert.False(File.Exists(game.Path("PluginData", "Glissade3D", "routes", "mine.cfg")));
             Assert.DoesNotContain("My final  ", print);
             Assert.Contains("(auto)", print);
-            game.Quit();
+            Assert.DoesNotContain("Exception", game.Quit());
         }
 
         [Fact]
