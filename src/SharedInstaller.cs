@@ -104,7 +104,8 @@ namespace Glissade3D
                     string saveError;
                     if (!storage.Save(incoming, out saveError)) { result.Failed++; result.Notes.Add("save failed: " + saveError); continue; }
                     // Owned is the object held by state, so these assignments update the record in
-                    // place.
+                    // place; the in-memory route is replaced to match it.
+                    routes[routes.IndexOf(current)] = incoming;
                     owned.Name = incoming.Name;
                     owned.Hash = hash;
                     result.Updated++;

@@ -103,6 +103,7 @@ namespace Glissade3D.Tests
             result = local.Install(Catalog(files), files);
             Assert.Equal((1, 1, 1, 0), (result.Updated, result.SkippedModified, result.SkippedConflict, result.Installed));
             Assert.Contains("heading = 100", System.IO.File.ReadAllText(local.Storage.PathFor("a")));
+            Assert.Equal(1, local.Install(Catalog(files), files).UpToDate);
 
             Dictionary<string, byte[]> wrong = new Dictionary<string, byte[]> { { "d.cfg", File("d", 90) }, { "e.cfg", File("other", 90) } };
             SharedCatalog catalog = Catalog(wrong);
