@@ -147,6 +147,7 @@ namespace Glissade3D
                 // A failed delete keeps the record, so a later uninstall retries it.
                 if (!storage.Delete(current, out error)) { result.Failed++; result.Notes.Add("delete failed: " + error); continue; }
                 state.Remove(id);
+                routes.Remove(current);
                 result.Removed++;
             }
             string stateError;

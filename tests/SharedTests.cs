@@ -127,6 +127,7 @@ namespace Glissade3D.Tests
             Assert.False(System.IO.File.Exists(removed));
             Assert.True(System.IO.File.Exists(kept));
             Assert.Equal(0, SharedInstallState.Load(local.StatePath).Count);
+            Assert.Equal(1, local.Install(Catalog(files), files).Installed);
         }
 
         [Fact]
