@@ -194,7 +194,8 @@ namespace GameHost
             Vector3d forward = (along - up * Vector3d.Dot(along, up)).normalized;
             _vessel.srf_velocity = forward * _speed;
             Quaternion rotation = Quaternion.LookRotation(ToVector3(forward), ToVector3(up));
-            _vessel.transform.SetPositionAndRotation(ToVector3(here), rotation);
+            // As in the game, a level aircraft's transform has up along the nose and forward to the ground.
+            _vessel.transform.SetPositionAndRotation(ToVector3(here), Quaternion.LookRotation(ToVector3(-up), ToVector3(forward)));
             _camera.transform.SetPositionAndRotation(ToVector3(here - forward * 40d + up * 12d), rotation);
         }
 

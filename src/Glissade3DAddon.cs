@@ -1996,15 +1996,15 @@ namespace Glissade3D
         }
 
         /// <summary>
-        /// The nose is flattened onto the plane across vesselTransform.up, and the bearing is taken
-        /// to a point 100 m ahead. A nose along that axis has no level part and falls back to 90°.
+        /// The nose, vesselTransform.up, is flattened onto the surface's level plane, and the bearing
+        /// is taken to a point 100 m ahead. A vertical nose has no level part and falls back to 90°.
         /// </summary>
         private static double VesselHeading(Vessel vessel)
         {
             CelestialBody body = vessel.mainBody;
-            Vector3d up = (Vector3d)vessel.vesselTransform.up;
+            Vector3d up = (vessel.GetWorldPos3D() - body.position).normalized;
             Vector3d position = vessel.GetWorldPos3D();
-            Vector3d forward = (Vector3d)vessel.vesselTransform.forward;
+            Vector3d forward = (Vector3d)vessel.vesselTransform.up;
             Vector3d level = forward - up * Vector3d.Dot(forward, up);
             if (level.magnitude < 1e-6) return 90d;
             Vector3d ahead = position + level.normalized * 100d;
