@@ -151,7 +151,9 @@ namespace Glissade3D {
                 return null;
             }
             // A missing or unreadable alt reads as 0 m instead of rejecting the route.
-            TryNum(node, "alt", out route.AltMsl);
+            if (!TryNum(node, "alt", out route.AltMsl)) {
+                route.AltMsl = 0.0;
+            }
             double value;
             if (TryNum(node, "heading", out value)) {
                 route.HeadingDeg = value;
