@@ -101,6 +101,9 @@ namespace Glissade3D
             {
                 Route route = Route.ReadFrom(node);
                 if (route == null) { result.Notes.Add("legacy routes.cfg has an invalid route"); continue; }
+                // As in the scan, a later route with an id already written is dropped with a note;
+                // it stays in the archived file.
+                if (PathFor(route.Id).Length > 0) { result.Notes.Add("duplicate id " + route.Id + " in routes.cfg"); continue; }
 
                 route.BuiltIn = false;   // user data by definition
                 route.AngleFromDefault = false;
