@@ -2002,8 +2002,8 @@ namespace Glissade3D
         private static double VesselHeading(Vessel vessel)
         {
             CelestialBody body = vessel.mainBody;
-            Vector3d up = (vessel.GetWorldPos3D() - body.position).normalized;
             Vector3d position = vessel.GetWorldPos3D();
+            Vector3d up = (position - body.position).normalized;
             Vector3d forward = (Vector3d)vessel.vesselTransform.up;
             Vector3d level = forward - up * Vector3d.Dot(forward, up);
             if (level.magnitude < 1e-6) return 90d;
