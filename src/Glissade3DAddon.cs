@@ -595,18 +595,18 @@ namespace Glissade3D
             CelestialBody body = vessel.mainBody;
             Route route = _draft.Draft;
             Vector2 mouse = Input.mousePosition;
-            Vector3d wordB = body.GetWorldSurfacePosition(route.Lat, route.Lon, route.AltMsl);
+            Vector3d worldB = body.GetWorldSurfacePosition(route.Lat, route.Lon, route.AltMsl);
             Vector3d groundB = WorldPicker.GroundPoint(body, route.Lat, route.Lon);
             float bestB = Mathf.Min(
-                Vector2.Distance(mouse, camera.WorldToScreenPoint(RenderPosition(vessel, wordB))),
+                Vector2.Distance(mouse, camera.WorldToScreenPoint(RenderPosition(vessel, worldB))),
                 Vector2.Distance(mouse, camera.WorldToScreenPoint(RenderPosition(vessel, groundB))));
             _marker.SetHighlight(bestB <= GrabPixels && _dragMode == 0);
             if (_markerA == null) return;
             if (!_pointMode || !_hasA) { _markerA.SetHighlight(false); return; }
-            Vector3d wordA = body.GetWorldSurfacePosition(_aLat, _aLon, _aAlt);
+            Vector3d worldA = body.GetWorldSurfacePosition(_aLat, _aLon, _aAlt);
             Vector3d groundA = WorldPicker.GroundPoint(body, _aLat, _aLon);
             float bestA = Mathf.Min(
-                Vector2.Distance(mouse, camera.WorldToScreenPoint(RenderPosition(vessel, wordA))),
+                Vector2.Distance(mouse, camera.WorldToScreenPoint(RenderPosition(vessel, worldA))),
                 Vector2.Distance(mouse, camera.WorldToScreenPoint(RenderPosition(vessel, groundA))));
             _markerA.SetHighlight(bestA <= GrabPixels && _dragMode == 0);
         }
@@ -1303,7 +1303,7 @@ namespace Glissade3D
         {
             Vessel vessel = FlightGlobals.ActiveVessel;
             Route active = vessel != null ? ActiveRoute(vessel) : null;
-            string active_name = active != null ? active.DisplayName : Loc.Get("none");
+            string activeName = active != null ? active.DisplayName : Loc.Get("none");
             string mode = _settings.AutoRoute ? Loc.Get("auto") : Loc.Get("manual");
 
             _contentScroll = GUILayout.BeginScrollView(_contentScroll,
@@ -1319,7 +1319,7 @@ namespace Glissade3D
             GUILayout.FlexibleSpace();
             GUILayout.EndHorizontal();
             GUILayout.Label(Loc.Get("body") + ": " + _bodyName +
-                "   " + Loc.Get("route") + ": " + active_name +
+                "   " + Loc.Get("route") + ": " + activeName +
                 " (" + mode + ")");
 
             GUILayout.BeginHorizontal();
@@ -1664,9 +1664,9 @@ namespace Glissade3D
                     route.HeadingDeg = ((heading % 360d) + 360d) % 360d;
                 }
                 // HoldRepeat also serves as the fine angle step of 0.1°. Shift gives 1°.
-                float step2 = Event.current != null && Event.current.shift ? 1f : HoldRepeat;
+                float angleStep = Event.current != null && Event.current.shift ? 1f : HoldRepeat;
                 double angle = NumberRow(Loc.Get("angle"),
-                    route.EffectiveAngle(_settings.DefaultAngle), step2, "0.0", "angle");
+                    route.EffectiveAngle(_settings.DefaultAngle), angleStep, "0.0", "angle");
                 double currentAngle = route.EffectiveAngle(_settings.DefaultAngle);
                 if (Math.Abs(angle - currentAngle) > 1e-6)
                 {
@@ -1782,8 +1782,8 @@ namespace Glissade3D
                 ? _buffers[id]
                 : value.ToString(format, CultureInfo.InvariantCulture);
             GUI.SetNextControlName(id);
-            string value_typed = GUILayout.TextField(shown, GUILayout.Width(110f));
-            if (focused && value_typed != shown) _buffers[id] = value_typed;
+            string typedValue = GUILayout.TextField(shown, GUILayout.Width(110f));
+            if (focused && typedValue != shown) _buffers[id] = typedValue;
             string buffered;
             double parsed;
             if (focused && _buffers.TryGetValue(id, out buffered) &&
@@ -2075,10 +2075,10 @@ namespace Glissade3D
         /// </summary>
         private string SharedBaseUrl()
         {
-            string base_url = string.IsNullOrEmpty(_settings.SharedBaseUrl)
+            string baseUrl = string.IsNullOrEmpty(_settings.SharedBaseUrl)
                 ? SharedInstaller.DefaultBaseUrl
                 : _settings.SharedBaseUrl;
-            return SharedInstaller.NormalizeBaseUrl(base_url);
+            return SharedInstaller.NormalizeBaseUrl(baseUrl);
         }
 
         /// <summary>
@@ -2323,9 +2323,9 @@ namespace Glissade3D
                             "[Glissade3D][SMOKE] route file after reload={0} exists={1}",
                             path, File.Exists(path)));
                         if (!File.Exists(path)) Fail("route file missing after reload");
-                        ApproachPath path2 = RoutePath.Build(applied,
+                        ApproachPath approachPath = RoutePath.Build(applied,
                             FlightGlobals.ActiveVessel.mainBody, _settings.DefaultAngle);
-                        if (path2 == null) { Fail("path is null"); break; }
+                        if (approachPath == null) { Fail("path is null"); break; }
                         ClearGates();
                         _builtKey = "";
                         EnsureGates(applied);
@@ -2400,10 +2400,10 @@ namespace Glissade3D
                         Camera camera = FlightCamera.fetch != null ? FlightCamera.fetch.mainCamera : null;
                         if (camera == null) { Debug.Log("[Glissade3D][SMOKE] camera absent, pick skipped"); break; }
                         Route applied = RouteStore.Find(RouteLibrary.Routes, _settings.ActiveRouteId);
-                        Vector3d c = FlightGlobals.ActiveVessel.mainBody.GetWorldSurfacePosition(
+                        Vector3d center = FlightGlobals.ActiveVessel.mainBody.GetWorldSurfacePosition(
                             applied.Lat, applied.Lon, applied.AltMsl);
                         Vector3d hit;
-                        bool ok = WorldPicker.TryPick(camera, c, out hit);
+                        bool ok = WorldPicker.TryPick(camera, center, out hit);
                         Debug.Log(string.Format("[Glissade3D][SMOKE] pick={0} finite={1}", ok, !double.IsNaN(hit.x)));
                         break;
                     }
