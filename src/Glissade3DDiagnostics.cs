@@ -99,12 +99,12 @@ namespace Glissade3D
     {
         void Start()
         {
-            var v = typeof(Glissade3DDiagnostics).Assembly.GetName().Version;
-            ConfigNode[] rw = GameDatabase.Instance.GetConfigNodes("Runway");
+            var version = typeof(Glissade3DDiagnostics).Assembly.GetName().Version;
+            ConfigNode[] runways = GameDatabase.Instance.GetConfigNodes("Runway");
             Shader unlit = Shader.Find("KSP/Unlit");
             Shader translucent = Shader.Find("KSP/Alpha/Translucent");
             // -1 means the runway lookup returned null.
-            Debug.Log("[Glissade3D] diagnostics: version=" + v + ", runwayNodes=" + (rw != null ? rw.Length : -1)
+            Debug.Log("[Glissade3D] diagnostics: version=" + version + ", runwayNodes=" + (runways != null ? runways.Length : -1)
                 + ", unlit=" + (unlit != null) + ", translucent=" + (translucent != null));
         }
     }

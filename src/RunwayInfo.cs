@@ -70,11 +70,11 @@ namespace Glissade3D
             TryNum(node, "altMSL", out info.AltMsl);
             TryNum(node, "locLatitude", out info.LocLat);
             TryNum(node, "locLongitude", out info.LocLon);
-            double omm, mmm, imm;
+            double outer, middle, inner;
             // Temporaries keep the default when parsing fails, instead of TryNum's 0.
-            if (TryNum(node, "outerMarkerDist", out omm)) info.OuterMarker = omm;
-            if (TryNum(node, "middleMarkerDist", out mmm)) info.MiddleMarker = mmm;
-            if (TryNum(node, "innerMarkerDist", out imm)) info.InnerMarker = imm;
+            if (TryNum(node, "outerMarkerDist", out outer)) info.OuterMarker = outer;
+            if (TryNum(node, "middleMarkerDist", out middle)) info.MiddleMarker = middle;
+            if (TryNum(node, "innerMarkerDist", out inner)) info.InnerMarker = inner;
 
             string custom = node.GetValue("custom") ?? "";
             // Only "true" in any case, or "1", counts as true.
