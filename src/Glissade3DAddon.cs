@@ -214,13 +214,12 @@ namespace Glissade3D
             // duplicate does not unregister the live one.
             if (_instance == this) _instance = null;
             if (_duplicate) return;
-            bool started = _started;
-            if (started && _launcher != null && ApplicationLauncher.Instance != null)
+            if (_started && _launcher != null && ApplicationLauncher.Instance != null)
             {
                 ApplicationLauncher.Instance.RemoveModApplication(_launcher);
                 _launcher = null;
             }
-            if (started) ReleasePause();
+            if (_started) ReleasePause();
             ClearGates();
             if (_marker != null) _marker.Destroy();
             if (_markerA != null) _markerA.Destroy();
@@ -228,7 +227,7 @@ namespace Glissade3D
             if (_icon != null) Destroy(_icon);
             // A Start that threw part-way leaves _started false, so its possibly default settings
             // are never written over the saved ones.
-            if (!started) return;
+            if (!_started) return;
             _settingsDirty = false;
             _settings.Save();
         }
@@ -1112,9 +1111,8 @@ namespace Glissade3D
             route.Lat = lat; route.Lon = lon; route.AltMsl = alt;
             ApplyTwoPointsLive();
             Toast(string.Format("{0:0.00000}, {1:0.00000}, {2:0.0}", lat, lon, alt));
-            int mode = target;
             Dbg.Line(string.Format("point {0} picked {1:0.00000} {2:0.00000} {3:0.0}",
-                mode == 3 ? "B" : "", lat, lon, alt));
+                target == 3 ? "B" : "", lat, lon, alt));
             Debug.Log(string.Format("[Glissade3D] point placed {0:0.00000} {1:0.00000} {2:0.0}",
                 lat, lon, alt));
         }
@@ -2004,7 +2002,7 @@ namespace Glissade3D
             CelestialBody body = vessel.mainBody;
             Vector3d position = vessel.GetWorldPos3D();
             Vector3d up = (position - body.position).normalized;
-            Vector3d forward = (Vector3d)vessel.vesselTransform.up;
+            Vector3d forward = vessel.vesselTransform.up;
             Vector3d level = forward - up * Vector3d.Dot(forward, up);
             if (level.magnitude < 1e-6) return 90d;
             Vector3d ahead = position + level.normalized * 100d;

@@ -51,7 +51,7 @@ namespace Glissade3D {
             double steps = span / SpacingOf(route);
             // The limit is checked before the int cast so a huge step count cannot produce a
             // wrapped gate count.
-            if (steps >= (double)(int.MaxValue - 2)) {
+            if (steps >= int.MaxValue - 2) {
                 return int.MaxValue;
             }
             return 2 + (int)Math.Floor(steps);
