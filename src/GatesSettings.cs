@@ -79,7 +79,7 @@ namespace Glissade3D
             // "defaultAngle" wins over "angleDeg", and either one falls back to the current value.
             DefaultAngle = ReadDouble(node, "defaultAngle", ReadDouble(node, "angleDeg", DefaultAngle));
             // Only the angle is clamped. For example, 120 becomes 90 and -200 becomes -90.
-            DefaultAngle = Math.Max(-90.0, Math.Min(90.0, DefaultAngle));
+            DefaultAngle = Math.Max(RouteMath.MinAngle, Math.Min(RouteMath.MaxAngle, DefaultAngle));
             DefaultSpacing = (float)ReadDouble(node, "defaultSpacing", ReadDouble(node, "spacing", DefaultSpacing));
             DefaultWidth = (float)ReadDouble(node, "defaultWidth", ReadDouble(node, "width", DefaultWidth));
             DefaultHeight = (float)ReadDouble(node, "defaultHeight", ReadDouble(node, "height", DefaultHeight));

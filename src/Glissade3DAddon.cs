@@ -1671,7 +1671,7 @@ namespace Glissade3D
                     Change("angle");
                     // Editing the angle detaches the route from the default angle.
                     route.AngleFromDefault = false;
-                    route.AngleDeg = Math.Max(-90d, Math.Min(90d, angle));
+                    route.AngleDeg = Math.Max(RouteMath.MinAngle, Math.Min(RouteMath.MaxAngle, angle));
                 }
             }
             if (GUILayout.Button(Loc.Get("advanced") + " " + (_advancedProfile ? "▾" : "▸")))

@@ -255,7 +255,7 @@ namespace Glissade3D
                 string current = PathFor(route.Id);
                 string target = ResolvePath(route, current);
                 ConfigNode root = new ConfigNode("GlissadeRoutes");
-                root.AddValue("version", 1.ToString(CultureInfo.InvariantCulture));
+                root.AddValue("version", Route.FormatVersion.ToString(CultureInfo.InvariantCulture));
                 ConfigNode node = new ConfigNode("Route");
                 route.WriteTo(node);
                 root.AddNode(node);
